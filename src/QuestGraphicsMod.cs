@@ -12,6 +12,8 @@ using MelonLoader;
 using UnityEngine;
 using UnityEngine.XR;
 
+[assembly: MelonInfo(typeof(QuestGraphics.QuestGraphicsMod), "QuestGraphics", "1.0.0", null)]
+
 namespace QuestGraphics;
 
 public sealed class QuestGraphicsMod : MelonMod {
