@@ -56,9 +56,10 @@ internal sealed class SceneClutterCleaner {
 
 	internal void Tick(float now) {
 		Trim();
-		// Read each frame, so a new lifetime applies to what is already tracked.
+		// Read each frame, so a new lifetime applies to what is already tracked. Items are added in
+		// time order, so the expired ones lead the list.
 		float lifetime = settings.Lifetime;
-		foreach (Item item in items.Where(item => now - item.Since >= lifetime).ToList()) Remove(item);
+		while (items.Count > 0 && now - items[0].Since >= lifetime) Remove(items[0]);
 		for (int n = 0; n < SweepPerTick && sweep.TryDequeue(out Item? item); n++) Remove(item);
 	}
 
