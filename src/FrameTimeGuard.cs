@@ -55,9 +55,9 @@ internal sealed class FrameTimeGuard {
 			lastHealthyAt = float.NaN;
 			if (!dynamic || now < nextStep) return current;
 			nextStep = now + 0.45f;
-			// Steps down at most every 0.45 s, to no less than min(1, target). Steps up only after
-			// 3 s below onset, at most every 0.85 s, never above target.
-			return Math.Max(Math.Min(1f, target), current - Step);
+			// Steps down at most every 0.45 s, to no less than min(1, target), and never up. Steps up
+			// only after 3 s below onset, at most every 0.85 s, never above target.
+			return Math.Min(current, Math.Max(Math.Min(1f, target), current - Step));
 		}
 		if (smoothedFrameMs > onset) {
 			lastHealthyAt = float.NaN;

@@ -23,6 +23,7 @@ public sealed class RuleTests {
 		Assert.Equal(1.15f, Step(guard, 10.4f, 1.15f), 3);
 		Assert.Equal(1f, Step(guard, 10.5f, 1.02f), 3);
 		Assert.Equal(0.9f, Step(guard, 11f, 0.92f, 0.9f), 3);
+		Assert.Equal(0.9f, Step(guard, 11.5f, 0.9f), 3);
 		Feed(guard, 200, 0.01145f);
 		Assert.Equal(1f, Step(guard, 20f, 1f), 3);
 		Assert.True(guard.UnderLoad);
