@@ -102,7 +102,7 @@ internal sealed class QuestGraphicsSettings : IDisposable {
 	/// Clamps to 0.9–1.4 and rounds to 0.05 steps, for example 1.23 × 20 = 24.6, rounded to 25,
 	/// gives 1.25. Non-finite input gives 1.2.
 	/// </summary>
-	private static float ClampScale(float value) => float.IsFinite(value)
+	internal static float ClampScale(float value) => float.IsFinite(value)
 		? MathF.Round(Math.Clamp(value, 0.9f, 1.4f) * 20f) / 20f
 		: 1.2f;
 

@@ -26,7 +26,7 @@ internal sealed class SafeResolutionScaler {
 		// NaN starts from the target. A lowered target takes effect at once.
 		float scale = guard.Evaluate(now, refreshHz, float.IsNaN(current) ? target : Math.Min(current, target), target, dynamic);
 		// Kept on the settings' 0.05 grid, so repeated steps do not drift.
-		Apply(MathF.Round((dynamic ? scale : target) * 20f) / 20f);
+		Apply(QuestGraphicsSettings.ClampScale(dynamic ? scale : target));
 	}
 
 	/// <summary>
